@@ -204,11 +204,14 @@ namespace GalmeNix
 
         private static void Extract(string archive, string directory)
         {
+            string root = Path.GetFullPath(Path.Combine(directory, "."));
             using (ZipArchive zip = ZipFile.OpenRead(archive))
             {
                 foreach (ZipArchiveEntry entry in zip.Entries)
                 {
-                    string path = Path.Combine(directory, entry.FullName);
+                    string path = Path.GetFullPath(Path.Combine(root, entry.FullName));
+                    if (!path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                        throw new InvalidDataException("Файл " + entry.FullName + " в пакете указывает за пределы папки " + directory + ".");
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
                     if (entry.Name.Length > 0)
                         entry.ExtractToFile(path, true);
