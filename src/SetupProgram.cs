@@ -87,8 +87,8 @@ namespace GalmeNix {
           var count = stream.Read(bytes, 0, bytes.Length);
           int end = Array.LastIndexOf(bytes, (byte)10, count - 1);
           if (end < 0) return offset;
-          foreach (var line in Encoding.UTF8.GetString(bytes, 0, end + 1).Split(new [] { '\n' })) {
-            var text = line.Trim(new [] { '\r', ' ' });
+          foreach (var line in Encoding.UTF8.GetString(bytes, 0, end + 1).Split('\n')) {
+            var text = line.Trim('\r', ' ');
             if (text.Length == 0) continue;
             if (text.StartsWith("ERROR: ", StringComparison.Ordinal)) failure = text.Substring(7);
             else if (log != null) log(text);
@@ -190,7 +190,7 @@ namespace GalmeNix {
       for (int i = 0; i < args.Length; i++) {
         if (!args[i].StartsWith("--", StringComparison.Ordinal)) continue;
         var key = args[i].Substring(2);
-        var value = i + 1 < args.Length && !args[i + 1].StartsWith("--", StringComparison.Ordinal) ? (string)args[++i] : "";
+        var value = i + 1 < args.Length && !args[i + 1].StartsWith("--", StringComparison.Ordinal) ? args[++i] : "";
         options[key] = value;
       }
       return options;
